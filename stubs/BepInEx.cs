@@ -66,7 +66,7 @@ namespace BepInEx.Bootstrap
         public static List<BaseUnityPlugin> LoadPlugins(string assemblyPath)
         {
             var manager = new GameObject("BepInEx_Manager");
-            Object.DontDestroyOnLoad(manager);
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             return Assembly.LoadFrom(assemblyPath).GetTypes()
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
                 .Select(t => (BaseUnityPlugin)manager.AddComponent(t)).ToList();

@@ -25,8 +25,20 @@ namespace Unity.Netcode
     public abstract class NetworkTransport : MonoBehaviour { }
     public class NetworkObject : MonoBehaviour { }
 
-    // Both are structs over a shared buffer, as in Netcode: copies share data and position.
-    internal sealed class Buf { public byte[] Data; public int Pos, Max; }
+    // Writer and reader are structs over one of these, as in Netcode: copies share data and position.
+    internal sealed class Buf
+    {
+        public byte[] Data;
+        public int Pos, Max;
+
+        // The next n bytes, growing Data up to Max. Disposed (Data null), it throws.
+        public Span<byte> Take(long n)
+        {
+            if (n < 0 || Pos + n > Max) throw new OverflowException("Past the end of the buffer");
+            if (Pos + n > Data.Length) Array.Resize(ref Data, (int)Math.Min(Max, Math.Max(Pos + n, Data.Length * 2L)));
+            return Data.AsSpan((Pos += (int)n) - (int)n, (int)n);
+        }
+    }
 
     public struct FastBufferWriter : IDisposable
     {
@@ -36,72 +48,51 @@ namespace Unity.Netcode
         public int Length => b?.Pos ?? 0;
         internal byte[] Raw => b.Data;
 
-        // May replace b.Data, so callers read it after. A disposed buffer fails here.
-        private int Take(int n)
-        {
-            if (n < 0 || b.Pos + (long)n > b.Max) throw new OverflowException("Writing past the end of the buffer");
-            if (b.Pos + n > b.Data.Length) Array.Resize(ref b.Data, (int)Math.Min(b.Max, Math.Max(b.Pos + n, b.Data.Length * 2L)));
-            return (b.Pos += n) - n;
-        }
-
-        public void WriteValueSafe<T>(in T value) where T : unmanaged
-        {
-            int at = Take(Unsafe.SizeOf<T>());
-            MemoryMarshal.Write(b.Data.AsSpan(at), in value);
-        }
+        public void WriteValueSafe<T>(in T value) where T : unmanaged => MemoryMarshal.Write(b.Take(Unsafe.SizeOf<T>()), in value);
 
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
-            int at = Take(4 + s.Length * (oneByteChars ? 1 : 2)) + 4;
-            MemoryMarshal.Write(b.Data.AsSpan(at - 4), s.Length);
-            if (!oneByteChars) MemoryMarshal.AsBytes(s.AsSpan()).CopyTo(b.Data.AsSpan(at));
-            else for (int i = 0; i < s.Length; i++) b.Data[at + i] = (byte)s[i];
+            Span<byte> d = b.Take(4 + s.Length * (oneByteChars ? 1 : 2));
+            MemoryMarshal.Write(d, s.Length);
+            if (!oneByteChars) MemoryMarshal.AsBytes(s.AsSpan()).CopyTo(d[4..]);
+            else for (int i = 0; i < s.Length; i++) d[4 + i] = (byte)s[i];
         }
 
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
         {
-            int at = Take(size = size < 0 ? value.Length - offset : size);
-            Buffer.BlockCopy(value, offset, b.Data, at, size);
+            if (size < 0) size = value.Length - offset;
+            value.AsSpan(offset, size).CopyTo(b.Take(size));
         }
 
         public byte[] ToArray() => b.Data.AsSpan(0, Length).ToArray();
         public void Dispose() { if (b != null) b.Data = null; }
     }
 
-    public struct FastBufferReader : IDisposable
+    public struct FastBufferReader
     {
         private readonly Buf b;
 
-        public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray(), 0) { }
-        internal FastBufferReader(byte[] data, int position) => b = new Buf { Data = data, Pos = position }; // no copy
+        internal FastBufferReader(byte[] data, int position) => b = new Buf { Data = data, Pos = position, Max = data.Length };
+        public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), 0) { }
 
-        private int Take(long n)
-        {
-            if (n < 0 || b.Pos + n > b.Data.Length) throw new OverflowException("Reading past the end of the buffer");
-            return (b.Pos += (int)n) - (int)n;
-        }
-
-        public void ReadValueSafe<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(b.Data.AsSpan(Take(Unsafe.SizeOf<T>())));
+        public void ReadValueSafe<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(b.Take(Unsafe.SizeOf<T>()));
 
         public void ReadValueSafe(out string s, bool oneByteChars = false)
         {
             ReadValueSafe(out uint n);
-            long size = n * (oneByteChars ? 1L : 2L);
-            var span = b.Data.AsSpan(Take(size), (int)size);
-            s = oneByteChars ? Encoding.Latin1.GetString(span) : new string(MemoryMarshal.Cast<byte, char>(span));
+            Span<byte> d = b.Take(n * (oneByteChars ? 1L : 2L));
+            s = oneByteChars ? Encoding.Latin1.GetString(d) : new string(MemoryMarshal.Cast<byte, char>(d));
         }
 
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) => Buffer.BlockCopy(b.Data, Take(size), value, offset, size);
-        public void Dispose() { if (b != null) b.Data = null; }
+        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) => b.Take(size).CopyTo(value.AsSpan(offset));
     }
 
-    // One per session; it also holds the session's sockets, clock and inbox.
+    // One per session, with the session's sockets, clock and inbox.
     public class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
 
-        // Frame: int length, byte kind, then Hello, Welcome, Ready: ulong client id, double clock; Named: string name, payload.
+        // Frame: int length, byte kind, then a name and payload, or a client id and a clock.
         private const byte Hello = 0, Welcome = 1, Ready = 2, Named = 3;
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
         private readonly ConcurrentDictionary<ulong, Conn> conns = new();
@@ -119,35 +110,28 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
-        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(name, new[] { clientId }, messageStream, networkDelivery);
+        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter message, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced) =>
+            SendNamedMessage(name, new[] { clientId }, message, delivery);
 
-        // Every delivery is reliable and ordered: one TCP stream per client. Clients that have gone are skipped.
-        public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        // All deliveries are reliable and ordered (TCP). Gone clients are skipped; as in Netcode, so is the host
+        // itself, and a client may only send to the server.
+        public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter message, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
-            // As in Netcode: a host skips itself, a client may only send to the server.
             if (!nm.IsServer && (clientIds.Count != 1 || clientIds[0] != NetworkManager.ServerClientId))
                 throw new ArgumentException("Clients may only send messages to ServerClientId");
-            var f = Frame(Named, name.Length * 2 + messageStream.Length);
+            var f = Frame(Named, name.Length * 2 + message.Length);
             f.WriteValueSafe(name);
-            f.WriteBytesSafe(messageStream.Raw, messageStream.Length);
+            f.WriteBytesSafe(message.Raw, message.Length);
             foreach (ulong id in clientIds)
                 if ((!nm.IsServer || id != NetworkManager.ServerClientId) && conns.TryGetValue(id, out Conn c)) c.Send(f);
         }
 
-        private static FastBufferWriter Frame(byte kind, int size)
+        private static FastBufferWriter Frame(byte kind, int size = 16, ulong id = 0, double time = 0)
         {
             var f = new FastBufferWriter(size + 5, Allocator.Temp, int.MaxValue);
             f.WriteValueSafe(0); // the length, set by Conn.Send
             f.WriteValueSafe(kind);
-            return f;
-        }
-
-        private static FastBufferWriter Control(byte kind, ulong id, double time)
-        {
-            var f = Frame(kind, 16);
-            f.WriteValueSafe(id);
-            f.WriteValueSafe(time);
+            if (kind != Named) { f.WriteValueSafe(id); f.WriteValueSafe(time); }
             return f;
         }
 
@@ -159,21 +143,20 @@ namespace Unity.Netcode
             Post(() => { if (handlers.TryGetValue(name, out var h)) h(sender, r); });
         }
 
-        // Close() may have run before it was in the table.
-        private void Track(ulong id, Conn c) { if ((conns[id] = c) != null && closed) c.Close(); }
+        private void Track(ulong id, Conn c) { conns[id] = c; if (closed) c.Close(); } // in case Close() missed it
 
-        private static void Run(Action a) => new Thread(() => { try { a(); } catch (Exception) { } }) { IsBackground = true, Name = "Netcode" }.Start();
+        private static void Run(Action a) => new Thread(() => { try { a(); } catch (Exception) { } }) { IsBackground = true }.Start();
 
-        internal void Listen(IPAddress address, int port)
+        internal void Start(bool host, IPAddress address, int port)
         {
-            listener = new TcpListener(address, port);
-            listener.Start();
+            if (!host) { Run(() => Connect(address, port)); return; }
+            (listener = new TcpListener(address, port)).Start();
             Run(() => { while (true) { Socket s = listener.AcceptSocket(); Run(() => Serve(new Conn(s))); } });
         }
 
         private void Serve(Conn c)
         {
-            ulong id = 0;
+            ulong id = (ulong)Interlocked.Increment(ref lastId);
             bool joined = false;
             try
             {
@@ -181,19 +164,19 @@ namespace Unity.Netcode
                 {
                     byte kind = c.Read(out var r);
                     if (kind == Named && joined) Receive(id, r);
-                    else if (kind == Hello && !joined) c.Send(Control(Welcome, id = id != 0 ? id : (ulong)Interlocked.Increment(ref lastId), Now));
-                    else if (kind == Ready && id != 0 && !joined) { joined = true; Track(id, c); Post(() => nm.Clients.Add(id)); }
+                    else if (kind == Hello && !joined) c.Send(Frame(Welcome, 16, id, Now));
+                    else if (kind == Ready && !joined) { joined = true; Track(id, c); Post(() => nm.Clients.Add(id)); }
                     else return;
                 }
             }
             finally
             {
-                c.Close(); // ended by the client, a failed send, Shutdown or garbage
+                c.Close(); // by the client, a failed send, Shutdown or garbage
                 if (joined && conns.TryRemove(id, out _)) Post(() => nm.Lost(id));
             }
         }
 
-        internal void Connect(IPAddress address, int port) => Run(() =>
+        private void Connect(IPAddress address, int port)
         {
             var s = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             Conn c = null;
@@ -206,16 +189,16 @@ namespace Unity.Netcode
                 ulong id = 0;
                 for (int i = 0; i < 5; i++)
                 {
-                    double t0 = clock.Elapsed.TotalSeconds;
-                    c.Send(Control(Hello, 0, t0));
+                    double t0 = Now; // Offset is still 0
+                    c.Send(Frame(Hello, 16, 0, t0));
                     byte kind = c.Read(out var r);
-                    double t1 = clock.Elapsed.TotalSeconds;
+                    double t1 = Now;
                     r.ReadValueSafe(out id);
                     r.ReadValueSafe(out double host);
                     if (kind != Welcome) return;
                     if (t1 - t0 < best) (best, offset) = (t1 - t0, host + (t1 - t0) / 2 - t1);
                 }
-                c.Send(Control(Ready, id, 0));
+                c.Send(Frame(Ready, 16, id));
                 Track(NetworkManager.ServerClientId, c);
                 Post(() => (Offset, nm.LocalClientId, nm.IsConnectedClient) = (offset, id, true));
                 while (true)
@@ -227,7 +210,7 @@ namespace Unity.Netcode
                 s.Dispose();
                 Post(() => nm.Lost(nm.LocalClientId));
             }
-        });
+        }
 
         internal void Close()
         {
@@ -236,7 +219,7 @@ namespace Unity.Netcode
             foreach (Conn c in conns.Values) c.Close();
         }
 
-        // Frames are a 4-byte length and the rest. A failed send closes it; its reader thread then reports that.
+        // A failed send closes it; its reader thread then reports that.
         private sealed class Conn
         {
             private readonly Socket s;
@@ -244,7 +227,7 @@ namespace Unity.Netcode
             private int shut;
 
             // A peer that stops reading is cut off rather than hanging the game.
-            public Conn(Socket socket) => st = new NetworkStream(s = socket) { WriteTimeout = 15000 };
+            public Conn(Socket socket) { (s = socket).NoDelay = true; st = new NetworkStream(s) { WriteTimeout = 15000 }; }
 
             // Returns the frame's kind, and a reader for the rest.
             public byte Read(out FastBufferReader r)
@@ -262,13 +245,15 @@ namespace Unity.Netcode
             {
                 BitConverter.TryWriteBytes(f.Raw, f.Length - 4);
                 lock (this)
-                    try { if (Volatile.Read(ref shut) == 0) st.Write(f.Raw, 0, f.Length); }
+                    try { if (shut == 0) st.Write(f.Raw, 0, f.Length); }
                     catch (Exception) { Close(); }
             }
 
             public void Close()
             {
-                if (Interlocked.Exchange(ref shut, 1) == 0) try { s.Shutdown(SocketShutdown.Both); s.Close(); } catch (Exception) { }
+                if (Interlocked.Exchange(ref shut, 1) != 0) return;
+                try { s.Shutdown(SocketShutdown.Both); } catch (Exception) { }
+                s.Close();
             }
         }
     }
@@ -289,7 +274,7 @@ namespace Unity.Netcode
         public ulong LocalClientId { get; internal set; }
         public event Action<ulong> OnClientDisconnectCallback;
 
-        public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? Clients : throw new InvalidOperationException("ConnectedClientsIds is only for the server");
+        public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? Clients : throw new InvalidOperationException("Server only");
 
         // Host: seconds since StartHost. Client: its estimate of the host's, from the handshake.
         public NetworkTime ServerTime => new(CustomMessagingManager?.Now ?? 0d);
@@ -302,7 +287,7 @@ namespace Unity.Netcode
             CustomMessagingManager s = CustomMessagingManager;
             while (s != null && s == CustomMessagingManager && s.Inbox.TryDequeue(out Action a))
                 try { a(); }
-                catch (Exception e) { Console.Error.WriteLine("[Netcode] " + e); } // as in Netcode, only logged
+                catch (Exception e) { Console.Error.WriteLine(e); } // as in Netcode, only logged
         }
 
         public bool StartHost() => Start(true);
@@ -311,30 +296,21 @@ namespace Unity.Netcode
         private bool Start(bool host)
         {
             if (IsListening) return false;
-            // The transport is the one on this object, added if need be (it may be added after this).
+            // The transport on this object, which may have been added after this
             var t = (UnityTransport)(NetworkConfig.NetworkTransport ??= GetComponent<UnityTransport>() ?? gameObject.AddComponent<UnityTransport>());
             var s = new CustomMessagingManager(this);
-            try
-            {
-                var address = IPAddress.Parse(t.ConnectionData.Address);
-                if (host) s.Listen(address, t.ConnectionData.Port);
-                else s.Connect(address, t.ConnectionData.Port);
-            }
-            catch (Exception e) { Console.Error.WriteLine("[Netcode] couldn't start: " + e.Message); s.Close(); return false; }
+            try { s.Start(host, IPAddress.Parse(t.ConnectionData.Address), t.ConnectionData.Port); }
+            catch (Exception e) { Console.Error.WriteLine("Netcode couldn't start: " + e.Message); s.Close(); return false; }
             CustomMessagingManager = s;
             IsServer = IsConnectedClient = host;
-            LocalClientId = ServerClientId;
             if (host) Clients.Add(ServerClientId);
             return true;
         }
 
         public void Shutdown()
         {
-            if (!IsListening) return;
-            CustomMessagingManager.Close();
-            CustomMessagingManager = null;
-            IsServer = IsConnectedClient = false;
-            LocalClientId = 0;
+            CustomMessagingManager?.Close();
+            (CustomMessagingManager, IsServer, IsConnectedClient, LocalClientId) = (null, false, false, 0);
             Clients.Clear();
         }
 

@@ -16,6 +16,8 @@ namespace Unity.Collections
 
 namespace UnityEngine.Rendering
 {
+    // MfDecoder imports this namespace; a namespace is only seen through one of its types.
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
 }
 
 namespace UnityEngine
@@ -545,11 +547,12 @@ namespace UnityEngine.InputSystem
         private static HashSet<string> pending = new();
         internal static HashSet<string> pressed = new();
 
-        // Presses the key with this character; it counts as pressed in the next frame.
+        // Presses the key with this character, if the keyboard has it; it counts as pressed in the next frame.
         public static bool Press(char c)
         {
             string key = Keys.FirstOrDefault(k => k.Value == c.ToString()).Key;
-            return key != null && pending.Add(key);
+            if (key != null) pending.Add(key);
+            return key != null;
         }
 
         internal static void NextFrame()

@@ -107,8 +107,8 @@ public class ClientTests
             client.Send("\\");
             host.WaitFor("Streaming 'a' to client 1");
             client.Quit();
-            host.Send("]");
-            host.WaitFor("HUD: ");
+            host.Send("\\");
+            host.WaitFor("HUD: TV on");
             Assert.DoesNotContain("[Error", host.Output());
 
             var second = new Player().Start("join", port);

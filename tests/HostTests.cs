@@ -61,20 +61,20 @@ public class HostTests
     [Fact]
     public void RemoteChangesVideoVolumeAndPowerInRange()
     {
-        using var p = new Player(new[] { "a.mp4", "b.mp4" }, "[Player]\nVolume = 0.5\n");
+        using var p = new Player(new[] { "big.mp4", "c.mov" }, "[Player]\nVolume = 0.5\n");
         p.Start("host", Player.FreePort());
         p.WaitFor("2 custom video(s)", "2 video(s)");
         p.Send("\\");
         p.WaitFor("HUD: TV on");
         p.Send("]");
-        p.WaitFor("CH 2/2   b");
+        p.WaitFor("CH 2/2   c");
         p.Send("[");
-        p.WaitFor("CH 1/2   a");
-        p.Send("=");
-        p.WaitFor("VOLUME  [||||||....]  60%");
-        p.Send("-");
-        p.Send("-");
-        p.WaitFor("VOLUME  [||||......]  40%");
+        p.WaitFor("CH 1/2   big");
+        foreach (var (key, shown) in new[] { ("=", "[||||||....]  60%"), ("-", "[|||||.....]  50%"), ("-", "[||||......]  40%") })
+        {
+            p.Send(key);
+            p.WaitFor("VOLUME  " + shown);
+        }
         Assert.Contains("Volume = 0.4", File.ReadAllText(p.Cfg));
         p.Send("'");
         p.WaitFor("VOLUME  MUTED");
@@ -83,10 +83,10 @@ public class HostTests
         // Out of the ship and too far from the TV, the keys do nothing
         p.Send("walk 30");
         p.Send("]");
-        Assert.False(p.Comes("CH 2/2", 1.5));
+        Assert.False(p.Comes("Playing: c", 1.5));
         p.Send("walk 10");
         p.Send("]");
-        p.WaitFor("CH 2/2   b");
+        p.WaitFor("Playing: c");
         p.Send("\\");
         p.WaitFor("HUD: TV off");
     }

@@ -26,7 +26,7 @@ public class InProcessTests
 
     private static string Folder(params string[] videos)
     {
-        string dir = Directory.CreateTempSubdirectory("videos", Dir).FullName;
+        string dir = Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
         foreach (string v in videos) File.Copy(Path.Combine(Player.Media, v), Path.Combine(dir, v));
         return dir;
     }
