@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -124,5 +125,58 @@ public class InProcessTests
         Manifest(-1);
         Manifest(2, (id, ".mp4", 10, 1));
         Assert.Equal(6, mgr.Playlist.Count);
+    }
+
+    private static readonly BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    private static object Get(object o, string name) => o.GetType().GetField(name, Private).GetValue(o);
+
+    [Fact]
+    public void HostQueuesTheWantedRunsOnce()
+    {
+        Plugin.Cfg.VideoFolder.Value = Folder("big.mp4"); // 29 blocks
+        Assert.True(Game.Start("host", (ushort)Player.FreePort()));
+        var mgr = TVSyncManager.Instance;
+        Assert.True(FramesUntil(() => mgr.Playlist.Count == 1));
+        void Want(bool reset, params int[] runs)
+        {
+            var w = new FastBufferWriter(256, Allocator.Temp, 4096);
+            w.WriteValueSafe(mgr.Playlist[0].Id, true);
+            w.WriteValueSafe(reset);
+            w.WriteValueSafe(runs.Length / 2);
+            foreach (int x in runs) w.WriteValueSafe(x);
+            typeof(TVSyncManager).GetMethod("OnWant", Private).Invoke(mgr, new object[] { 7UL, new FastBufferReader(w, Allocator.Temp) });
+        }
+        LinkedList<int> Queue() => (LinkedList<int>)Get(((IDictionary)Get(mgr, "viewers"))[7UL], "Queue");
+
+        Want(false, 2, 3, 0, 1, 3, 2, 27, 10, 40, 1, -1, 2, 5, 0);
+        Assert.Equal(new[] { 2, 3, 4, 0, 27, 28 }, Queue());
+        Want(true, 6, 2);
+        Assert.Equal(new[] { 6, 7 }, Queue());
+        Game.Net.Shutdown();
+        Assert.True(FramesUntil(() => !mgr.InSession));
+    }
+
+    [Fact]
+    public void StreamWindowGrowsWhileTheRoundTripHoldsAndIsCutWhenItGrows()
+    {
+        var mgr = TVSyncManager.Instance;
+        var type = typeof(TVSyncManager).GetNestedType("Viewer", BindingFlags.NonPublic);
+        object v = Activator.CreateInstance(type);
+        int chunk = (int)Get(mgr, "chunkSize"), max = (int)Get(mgr, "maxWindow");
+        type.GetField("Window").SetValue(v, chunk * 2);
+        type.GetField("MinuteStarted").SetValue(v, UnityEngine.Time.realtimeSinceStartup);
+        type.GetField("LastCut").SetValue(v, -1f);
+        int Adjust(float rtt)
+        {
+            typeof(TVSyncManager).GetMethod("AdjustWindow", Private).Invoke(mgr, new object[] { v, rtt, (long)chunk });
+            return (int)type.GetField("Window").GetValue(v);
+        }
+
+        Assert.True(Adjust(0.01f) > chunk * 2);
+        for (int i = 0; i < 1000; i++) Adjust(0.02f);
+        Assert.Equal(max, Adjust(0.02f));
+        Assert.Equal((int)(max * 0.6f), Adjust(0.2f));
+        Assert.Equal((int)(max * 0.6f), Adjust(0.2f)); // once a round trip
     }
 }

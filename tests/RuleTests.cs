@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -8,7 +10,8 @@ using Xunit;
 
 namespace LethalTV.Tests;
 
-// The rules under the jobs: the MP4 index that streaming follows, and the client's buffer of blocks.
+// The rules under the jobs: the MP4 index that streaming follows, the client's buffer of blocks, and the
+// player's sound kept in step with the clock.
 public class RuleTests
 {
     private static string Media(string name) => Path.Combine(Player.Media, name);
@@ -97,5 +100,31 @@ public class RuleTests
         b.Drop(16384, 3 * 16384, new[] { new System.Collections.Generic.KeyValuePair<long, long>(0, 100) });
         Assert.Equal(new[] { true, true, true, false, false }, Enumerable.Range(0, 5).Select(b.HasBlock));
         Assert.Equal(3 * 16384, b.BytesHeld);
+    }
+
+    [Fact]
+    public void SoundWaitsWhenTheClockStepsBack()
+    {
+        var speaker = new UnityEngine.GameObject("Speaker").AddComponent<UnityEngine.AudioSource>();
+        var heard = new List<float>();
+        speaker.Played += (data, channels, rate) => { lock (heard) heard.AddRange(data); };
+        var watch = Stopwatch.StartNew();
+        using (var player = new TVPlayer("a", new FileByteSource(Media("a.mp4")), true, "video.mp4", 0, _ => true, speaker))
+        {
+            while (watch.Elapsed.TotalSeconds < 2.4)
+            {
+                player.Update(watch.Elapsed.TotalSeconds - (watch.Elapsed.TotalSeconds > 1.2 ? 0.6 : 0), null);
+                Thread.Sleep(10);
+            }
+        }
+
+        // The tone, then silence until the clock is back where the sound was, then the tone again
+        float[] s;
+        lock (heard) s = heard.SkipWhile(x => x == 0f).ToArray();
+        int longest = 0, run = 0;
+        foreach (float x in s.TakeWhile((_, i) => i < s.Length - 2205))
+            longest = Math.Max(longest, run = x == 0f ? run + 1 : 0);
+        Assert.InRange(longest / 44100.0, 0.45, 0.75);
+        Assert.True(s.Skip(s.Length - 2205).Any(x => x != 0f));
     }
 }
