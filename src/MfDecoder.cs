@@ -336,7 +336,7 @@ namespace LethalTV
 
                     lock (gate)
                     {
-                        frames.Enqueue(new Frame { Time = time, Pixels = pixels });
+                        if (seekRequest < 0) frames.Enqueue(new Frame { Time = time, Pixels = pixels });
                     }
                     FramesDecoded++;
                 }
@@ -357,6 +357,7 @@ namespace LethalTV
                     Marshal.Copy(data, samples, 0, samples.Length);
                     lock (gate)
                     {
+                        if (seekRequest >= 0) return; // a seek came while this was decoded
                         audio.Enqueue(new AudioChunk { Time = time, Samples = samples });
                         queuedAudioSeconds += (double)samples.Length / Math.Max(1, Channels * SampleRate);
                     }
