@@ -26,7 +26,7 @@ internal sealed class Player : IDisposable
     // Copies test videos into the default video folder, and writes settings into the .cfg before the start.
     public Player(string[] videos = null, string cfg = null)
     {
-        Directory.CreateDirectory(Videos);
+        if (videos != null) Directory.CreateDirectory(Videos);
         foreach (string v in videos ?? Array.Empty<string>()) File.Copy(Path.Combine(Media, v), Path.Combine(Videos, v));
         if (cfg == null) return;
         Directory.CreateDirectory(Path.GetDirectoryName(Cfg));

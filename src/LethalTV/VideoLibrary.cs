@@ -28,7 +28,7 @@ internal static class VideoLibrary
         {
             string folder = Plugin.Cfg?.VideoFolder.Value;
             return string.IsNullOrWhiteSpace(folder)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "LethalTV")
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "LethalTV")
                 : folder;
         }
     }
