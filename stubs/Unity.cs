@@ -22,7 +22,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight }
     public enum FontStyle { Normal, Bold }
     public enum TextureFormat { RGBA32 = 4, BGRA32 = 14 }
@@ -82,8 +82,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time => unscaledTime;
-        public static float deltaTime => unscaledDeltaTime;
 
         internal static void NextFrame()
         {

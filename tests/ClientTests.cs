@@ -15,8 +15,7 @@ public class ClientTests
     private static (Player Host, Player Client) Join(string[] videos, string hostCfg = null)
     {
         port = Player.FreePort();
-        var host = new Player(videos, hostCfg).Start("host", port);
-        host.WaitFor($"{videos.Length} custom video(s)", $"{videos.Length} video(s)");
+        var host = new Player(videos, hostCfg).Host(videos.Length, port);
         var client = new Player().Start("join", port);
         client.WaitFor($"Host playlist: {videos.Length} video(s).");
         return (host, client);

@@ -38,8 +38,7 @@ public class HostTests
     public void PlaylistHoldsTheVideosInFileNameOrder()
     {
         using var p = new Player(new[] { "c.mov", "notes.txt", "b.mp4", "frag.mp4", "a.mp4" });
-        p.Start("host", Player.FreePort());
-        p.WaitFor("Hosting with 3 custom video(s)", "Playlist updated: 3 video(s)");
+        p.Host(3);
         p.Send("\\");
         p.WaitFor("Tip: Switch TV : [E] / Playing: a");
         p.Send("]");
@@ -52,8 +51,7 @@ public class HostTests
     public void TimelineGoesOnToTheNextVideoAndWraps()
     {
         using var p = new Player(new[] { "a.mp4", "b.mp4", "c.mov" });
-        p.Start("host", Player.FreePort());
-        p.WaitFor("3 custom video(s)", "3 video(s)");
+        p.Host(3);
         p.Send("\\");
         foreach (string name in new[] { "a", "b", "c", "a" }) p.WaitFor(6, "Playing: " + name);
     }
@@ -62,8 +60,7 @@ public class HostTests
     public void RemoteChangesVideoVolumeAndPowerInRange()
     {
         using var p = new Player(new[] { "big.mp4", "c.mov" }, "[Player]\nVolume = 0.5\n");
-        p.Start("host", Player.FreePort());
-        p.WaitFor("2 custom video(s)", "2 video(s)");
+        p.Host(2);
         p.Send("\\");
         p.WaitFor("HUD: TV on");
         p.Send("]");
@@ -95,8 +92,7 @@ public class HostTests
     public void HudCanBeHidden()
     {
         using var p = new Player(new[] { "a.mp4" }, "[Player]\nShowHud = false\n");
-        p.Start("host", Player.FreePort());
-        p.WaitFor("1 custom video(s)", "1 video(s)");
+        p.Host(1);
         p.Send("\\");
         p.WaitFor("Playing: a");
         Assert.False(p.Comes("HUD: T", 1.5));
@@ -107,8 +103,7 @@ public class HostTests
     {
         using var p = new Player(new[] { "a.mp4", "b.mp4" }, "[Player]\nVolume = 0.5\n");
         string snap = Path.Combine(p.Dir, "s.bmp"), wav = Path.Combine(p.Dir, "r.wav");
-        p.Start("host", Player.FreePort());
-        p.WaitFor("2 custom video(s)", "2 video(s)");
+        p.Host(2);
         p.Send("record " + wav);
         p.Send("\\");
         p.WaitFor("Playing: a");
@@ -145,8 +140,7 @@ public class HostTests
     public void VideoThatCantBeDecodedIsSkippedInTime()
     {
         using var p = new Player(new[] { "broken.mp4", "c.mov" });
-        p.Start("host", Player.FreePort());
-        p.WaitFor("2 custom video(s)", "2 video(s)");
+        p.Host(2);
         p.Send("\\");
         p.WaitFor("TV couldn't play 'broken'");
         p.WaitFor("Tip: Switch TV : [E] / This video can't be played");

@@ -57,6 +57,14 @@ internal sealed class Player : IDisposable
         return this;
     }
 
+    // Hosts, and waits for the playlist of this many videos, from before or after hosting started
+    public Player Host(int videos, int port = 0)
+    {
+        Start("host", port == 0 ? FreePort() : port);
+        WaitFor($"Hosting with {videos} custom video(s)", $"Playlist updated: {videos} video(s)");
+        return this;
+    }
+
     public void Send(string line) => process.StandardInput.WriteLine(line);
 
     // The first line after the last one waited for that holds one of the texts; fails with the whole output.
