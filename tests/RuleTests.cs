@@ -80,8 +80,17 @@ public class RuleTests
             Assert.Equal(-1, b.Read(0, dest, 100, 100, null));
             Assert.Equal(-1, b.Read(0, dest, 100, 5000, () => true));
             var data = Enumerable.Range(0, 16384).Select(i => (byte)i).ToArray();
-            Task.Run(() => { Thread.Sleep(200); b.Write(0, data, 0, 16384); });
+            // Block 1 keeps completing while the read waits 400ms for block 0; the slow read gives the time waited
+            int slow = 0;
+            b.SlowRead = (_, ms) => slow = ms;
+            var watch = Stopwatch.StartNew();
+            Task.Run(() =>
+            {
+                while (watch.ElapsedMilliseconds < 400) { b.Write(16384, data, 0, 3616); Thread.Sleep(1); }
+                b.Write(0, data, 0, 16384);
+            });
             Assert.Equal(100, b.Read(10, dest, 100, 5000, null));
+            Assert.InRange(slow, 400, (int)watch.ElapsedMilliseconds);
             Assert.Equal(10, Marshal.ReadByte(dest));
             Assert.Equal(110, b.ReadAhead);
             Assert.Equal(0, b.Read(20000, dest, 100, 100, null));

@@ -127,6 +127,7 @@ internal sealed class StreamBuffer : IByteSource
         count = (int)Math.Min(count, Length - position);
         int done = 0;
         int waited = 0;
+        int start = Environment.TickCount;
         lock (gate)
         {
             while (done < count)
@@ -139,7 +140,7 @@ internal sealed class StreamBuffer : IByteSource
                     if (done > 0) break;
                     if (waited >= timeoutMs) return -1;
                     Monitor.Wait(gate, 50);
-                    waited += 50;
+                    waited = Environment.TickCount - start;
                     continue;
                 }
                 int o = (int)(p % BlockSize);
