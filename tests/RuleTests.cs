@@ -90,7 +90,7 @@ public class RuleTests
                 b.Write(0, data, 0, 16384);
             });
             Assert.Equal(100, b.Read(10, dest, 100, 5000, null));
-            Assert.InRange(slow, 400, (int)watch.ElapsedMilliseconds);
+            Assert.InRange(slow, 380, (int)watch.ElapsedMilliseconds + 20); // Environment.TickCount moves in steps of a few ms
             Assert.Equal(10, Marshal.ReadByte(dest));
             Assert.Equal(110, b.ReadAhead);
             Assert.Equal(0, b.Read(20000, dest, 100, 100, null));
