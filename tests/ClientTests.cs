@@ -39,25 +39,29 @@ public class ClientTests
     [Fact]
     public void ClientPlaysFromTheStreamAndStopsInTheFactory()
     {
-        var (host, client) = Join(new[] { "big.mp4" }, "[Host]\nStreamUploadCapKBps = 100\n");
+        var (host, client) = Join(new[] { "a.mp4", "big.mp4" }, "[Host]\nStreamUploadCapKBps = 100\n");
         using (host)
         using (client)
         {
             string snap = Path.Combine(client.Dir, "s.bmp"), wav = Path.Combine(client.Dir, "r.wav");
             client.Send("record " + wav);
+            host.Send("]");
+            host.WaitFor("Playing: big");
             client.Send("\\");
             host.WaitFor("Streaming 'big' to client 1");
 
-            // Near the cap, measured by the host every two seconds
+            // Near the cap, measured by the host every two seconds. Switched to from its beginning, the client wants
+            // the whole file (about 4.7 s at the cap); the second measure, the first over two whole seconds, falls within it.
             for (int i = 0; i < 3; i++)
             {
                 var rate = Regex.Match(host.WaitFor("Streaming to client 1:"), @"(\d+) KB/s");
-                if (i > 0) Assert.InRange(int.Parse(rate.Groups[1].Value), 60, 130);
+                if (i == 1) Assert.InRange(int.Parse(rate.Groups[1].Value), 60, 130);
             }
             Assert.True(HostTests.SnapUntil(client, snap, c => c.R + c.G + c.B > 100), "no picture from the stream");
 
+            // The measure that holds the last blocks sent before the stop can still come up to two seconds later
             client.Send("factory");
-            Thread.Sleep(2500);
+            Thread.Sleep(4500);
             host.SkipOutput();
             Assert.False(host.Comes("Streaming to client 1:", 5));
             client.Quit();
