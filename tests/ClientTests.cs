@@ -52,6 +52,7 @@ public class ClientTests
 
             // Near the cap, measured by the host every two seconds. Switched to from its beginning, the client wants
             // the whole file (about 4.7 s at the cap); the second measure, the first over two whole seconds, falls within it.
+            // The third is waited for too, so that the recording holds the tone before the factory.
             for (int i = 0; i < 3; i++)
             {
                 var rate = Regex.Match(host.WaitFor("Streaming to client 1:"), @"(\d+) KB/s");
