@@ -158,7 +158,7 @@ namespace LethalTV
             Instance = this;
             VideoLibrary.DeleteOldDownloads();
             VideoLibrary.Changed += OnLibraryChanged;
-            base.StartCoroutine(VideoLibrary.Scan());
+            StartCoroutine(VideoLibrary.Scan());
         }
 
         private void OnDestroy()
@@ -244,7 +244,7 @@ namespace LethalTV
                 session.OnClientDisconnectCallback += OnClientDisconnected;
                 clientControlAllowed = Plugin.Cfg.AllowClientControl.Value;
                 RebuildPlaylist(broadcast: false);
-                base.StartCoroutine(VideoLibrary.Scan());
+                StartCoroutine(VideoLibrary.Scan());
                 Plugin.Log.LogInfo($"Hosting with {Playlist.Count} custom video(s).");
                 return;
             }
@@ -314,7 +314,7 @@ namespace LethalTV
             }
 
             sendBuffer = new byte[chunkSize];
-            maxOutstandingBlocks = Math.Max(16, 2 * maxWindow / 16384);
+            maxOutstandingBlocks = Math.Max(16, 2 * maxWindow / StreamBuffer.BlockSize);
         }
 
         private void Send(string name, ulong clientId, int initialSize, Writer write)
@@ -545,13 +545,13 @@ namespace LethalTV
                 viewer.Queued.Clear();
             }
 
-            int blockCount = (int)((entry.Size + 16384L - 1L) / 16384L);
+            int blockCount = (int)((entry.Size + StreamBuffer.BlockSize - 1) / StreamBuffer.BlockSize);
             for (int r = 0; r < runCount; r++)
             {
                 reader.ReadValueSafe(out int start);
                 reader.ReadValueSafe(out int length);
                 if (start < 0 || length <= 0 || start >= blockCount) continue;
-                int end = (int)Math.Min((long)blockCount, (long)start + length);
+                int end = (int)Math.Min(blockCount, (long)start + length);
                 for (int block = start; block < end && viewer.Queued.Count < MaxQueuedBlocks; block++)
                 {
                     if (viewer.Queued.Add(block)) viewer.Queue.AddLast(block);
@@ -610,7 +610,7 @@ namespace LethalTV
             {
                 float headroom = (TargetQueueDelay - queueDelay) / TargetQueueDelay;
                 long grow = (long)((double)chunkSize * ackedBytes / v.Window * headroom);
-                v.Window = (int)Math.Min((long)maxWindow, v.Window + Math.Max(1L, grow));
+                v.Window = (int)Math.Min(maxWindow, v.Window + Math.Max(1L, grow));
             }
         }
 
@@ -675,8 +675,8 @@ namespace LethalTV
                         viewer.BlockSent = 0;
                     }
 
-                    long blockStart = viewer.Block * 16384L;
-                    int blockLength = (int)Math.Min(16384L, viewer.Entry.Size - blockStart);
+                    long blockStart = (long)viewer.Block * StreamBuffer.BlockSize;
+                    int blockLength = (int)Math.Min(StreamBuffer.BlockSize, viewer.Entry.Size - blockStart);
                     int length = Math.Min(chunkSize, blockLength - viewer.BlockSent);
                     long offset = blockStart + viewer.BlockSent;
 
@@ -844,7 +844,7 @@ namespace LethalTV
             if (s == null || s.Entry.Id != id || !s.Buffer.Write(offset, recvBuffer, 0, length)) return;
             s.LastData = Time.unscaledTime;
             s.BytesReceived += length;
-            int block = (int)(offset / 16384L);
+            int block = (int)(offset / StreamBuffer.BlockSize);
             if (s.Buffer.HasBlock(block)) s.Asked.Remove(block);
         }
 
@@ -927,7 +927,7 @@ namespace LethalTV
                 }
             }
 
-            if ((wanted.Count > 0 && now - lastWant > 0.1f) | reset)
+            if ((wanted.Count > 0 && now - lastWant > 0.1f) || reset)
             {
                 lastWant = now;
                 SendWant(entry.Id, reset, wanted);
