@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace LethalTV
 {

@@ -1,7 +1,5 @@
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using LethalCompanyInputUtils.Api;
 using UnityEngine;
 
 namespace LethalTV

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.Video, UnityEngine.InputSystem, UnityEngine.Events,
-// UnityEngine.Rendering, Unity.Collections): objects and components, the frame, pictures, sound, GUI and input,
+// Unity.Collections): objects and components, the frame, pictures, sound, GUI and input,
 // with only the members that LethalTV, the game's stand-in and the example use. Engine.Frame() is one frame.
 using System;
 using System.Collections;
@@ -12,12 +12,6 @@ using System.Threading;
 namespace Unity.Collections
 {
     public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-}
-
-namespace UnityEngine.Rendering
-{
-    // MfDecoder imports this namespace; a namespace is only seen through one of its types.
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
 }
 
 namespace UnityEngine
