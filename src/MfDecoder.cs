@@ -41,11 +41,11 @@ namespace LethalTV
             public float[] Samples;
         }
 
-        readonly IByteSource buffer;
+        readonly IByteSource byteSource;
         readonly bool closeSource;
         readonly string nameHint;
         readonly Func<double, bool> canRead;
-        readonly System.Threading.Thread thread;
+        readonly Thread thread;
         volatile bool stopping;
 
         readonly object gate = new();
@@ -56,14 +56,14 @@ namespace LethalTV
         double seekRequest = -1;
         int stride;
 
-        public MfDecoder(IByteSource buffer, bool closeSource, string nameHint, double startAt, Func<double, bool> canRead)
+        public MfDecoder(IByteSource byteSource, bool closeSource, string nameHint, double startAt, Func<double, bool> canRead)
         {
-            this.buffer = buffer;
+            this.byteSource = byteSource;
             this.closeSource = closeSource;
             this.nameHint = nameHint;
             this.canRead = canRead;
             seekRequest = Math.Max(0, startAt);
-            thread = new System.Threading.Thread(Run) { IsBackground = true, Name = "LethalTV decoder" };
+            thread = new Thread(Run) { IsBackground = true, Name = "LethalTV decoder" };
             thread.Start();
         }
 
@@ -142,7 +142,7 @@ namespace LethalTV
                 MF.Startup();
                 mfStarted = true;
 
-                stream = new NativeStream(buffer, 20000, () => stopping);
+                stream = new NativeStream(byteSource, 20000, () => stopping);
                 source = MF.CreateMediaSource(stream.Pointer, nameHint, out unkSource);
 
                 var attrs = MF.CreateAttributes();
@@ -177,7 +177,7 @@ namespace LethalTV
                 MF.Release(ref source);
                 MF.Release(ref unkSource);
                 stream?.Dispose();
-                if (closeSource) buffer.Close();
+                if (closeSource) byteSource.Close();
                 if (mfStarted) MF.MFShutdown();
                 if (comStarted) MF.CoUninitialize();
             }
@@ -203,7 +203,7 @@ namespace LethalTV
                 stride = MF.TryGetUInt32(type, MF.MT_DefaultStride, out ds) ? (int)ds : w * 4;
                 ulong par;
                 PixelAspect = MF.TryGetUInt64(type, MF.MT_PixelAspectRatio, out par) && (par & 0xFFFFFFFF) != 0
-                    ? (float)(par >> 32) / (float)(par & 0xFFFFFFFF) : 1f;
+                    ? (float)(par >> 32) / (par & 0xFFFFFFFF) : 1f;
                 lock (gate)
                 {
                     if (w != Width || h != Height) pool.Clear();
@@ -256,17 +256,17 @@ namespace LethalTV
                     wantVideo = HasVideo && !VideoEnded && frames.Count < MaxQueuedFrames;
                     wantAudio = HasAudio && !AudioEnded && queuedAudioSeconds < MaxQueuedAudio;
                 }
-                if (!wantVideo && !wantAudio) { System.Threading.Thread.Sleep(5); continue; }
+                if (!wantVideo && !wantAudio) { Thread.Sleep(5); continue; }
                 bool video = wantVideo && (!wantAudio || decodedVideo <= decodedAudio);
  
                 // Only read once the source holds data a second past the chosen stream's position.
                 double horizon = (video ? decodedVideo : decodedAudio) + 1.0;
-                if (!canRead(horizon)) { System.Threading.Thread.Sleep(10); continue; }
+                if (!canRead(horizon)) { Thread.Sleep(10); continue; }
  
-                var w0 = DateTime.UtcNow;
+                var readStarted = DateTime.UtcNow;
                 int read = MF.ReadSample(reader, video ? MF.FirstVideoStream : MF.FirstAudioStream,
                     out _, out uint flags, out long atTicks, out IntPtr sample);
-                DecodeSeconds += (DateTime.UtcNow - w0).TotalSeconds;
+                DecodeSeconds += (DateTime.UtcNow - readStarted).TotalSeconds;
                 if (stopping) { MF.Release(ref sample); break; }
                 MF.Check(read, "ReadSample");
                 if ((flags & MF.StreamFlag_Error) != 0) throw new Exception("decoder reported an error");
