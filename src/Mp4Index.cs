@@ -113,23 +113,23 @@ namespace LethalTV
                 Duration = Math.Max(Duration, d / t.Timescale);
             }
             if (Duration <= 0 || Duration > 86400) return false;
-            int guessed = (int)Math.Ceiling(Duration) + 1;
+            int seconds = (int)Math.Ceiling(Duration) + 1;
 
-            var maxEnd = new long[guessed]; // per second, across all tracks
-            var minOff = new long[guessed];
-            for (int i = 0; i < guessed; i++) minOff[i] = long.MaxValue;
+            var maxEnd = new long[seconds]; // per second, across all tracks
+            var minOff = new long[seconds];
+            for (int i = 0; i < seconds; i++) minOff[i] = long.MaxValue;
             var syncTimes = new List<double>();
             bool firstVideo = false;
             foreach (var t in tracks)
             {
                 bool keep = t.Video && !firstVideo;
                 firstVideo |= t.Video;
-                if (!WalkSamples(t, guessed, maxEnd, minOff, keep ? syncTimes : null)) return false;
+                if (!WalkSamples(t, seconds, maxEnd, minOff, keep ? syncTimes : null)) return false;
             }
 
-            EndBy = new long[guessed];
+            EndBy = new long[seconds];
             long running = 0;
-            for (int s = 0; s < guessed; s++)
+            for (int s = 0; s < seconds; s++)
             {
                 running = Math.Max(running, maxEnd[s]);
                 EndBy[s] = running;
@@ -137,12 +137,12 @@ namespace LethalTV
 
             // How far back a second's samples say its decode chain reaches: that second's own data, and
             // every second back to the previous one the first video track marks a random-access point in.
-            var lowAt = new long[guessed + 1];
-            lowAt[guessed] = FileSize;
-            for (int s = guessed - 1; s >= 0; s--) lowAt[s] = Math.Min(lowAt[s + 1], minOff[s]);
-            StartAt = new long[guessed];
+            var lowAt = new long[seconds + 1];
+            lowAt[seconds] = FileSize;
+            for (int s = seconds - 1; s >= 0; s--) lowAt[s] = Math.Min(lowAt[s + 1], minOff[s]);
+            StartAt = new long[seconds];
             int sync = 0;
-            for (int s = 0; s < guessed; s++)
+            for (int s = 0; s < seconds; s++)
             {
                 while (sync + 1 < syncTimes.Count && syncTimes[sync + 1] <= s) sync++;
                 double keyAt = syncTimes.Count == 0 ? s : syncTimes[sync] <= s ? syncTimes[sync] : 0;

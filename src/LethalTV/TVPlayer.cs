@@ -80,11 +80,11 @@ internal sealed class TVPlayer : IDisposable
         }
 
         // Buffering when the next frame isn't ready and the picture has fallen behind the clock
-        double slowest = decoder.NextFrameTime();
-        bool late = decoder.HasVideo && !decoder.VideoEnded && (double.IsNaN(slowest) || slowest > clock + 0.25);
+        double nextFrame = decoder.NextFrameTime();
+        bool late = decoder.HasVideo && !decoder.VideoEnded && (double.IsNaN(nextFrame) || nextFrame > clock + 0.25);
         Buffering = late && clock - shownTime > 0.5;
 
-        if (clock - shownTime > ResyncAfter && (double.IsNaN(slowest) || slowest < clock - ResyncAfter) && !decoder.VideoEnded &&
+        if (clock - shownTime > ResyncAfter && (double.IsNaN(nextFrame) || nextFrame < clock - ResyncAfter) && !decoder.VideoEnded &&
             watch.Elapsed.TotalSeconds - lastSeek > 4) Seek(clock);
     }
 
@@ -108,15 +108,17 @@ internal sealed class TVPlayer : IDisposable
         if (screen == null) return;
 
         // Keep the video's aspect ratio, with black bars around it
-        float q = screen.width, p = screen.height;
+        float screenWidth = screen.width, screenHeight = screen.height;
         float par = w * decoder.PixelAspect / h;
-        var dest = par > q / p ? new Rect(0, (p - q / par) / 2, q, q / par) : new Rect((q - p * par) / 2, 0, p * par, p);
+        var dest = par > screenWidth / screenHeight
+            ? new Rect(0, (screenHeight - screenWidth / par) / 2, screenWidth, screenWidth / par)
+            : new Rect((screenWidth - screenHeight * par) / 2, 0, screenHeight * par, screenHeight);
 
         var prev = RenderTexture.active;
         RenderTexture.active = screen;
         GL.Clear(true, true, Color.black);
         GL.PushMatrix();
-        GL.LoadPixelMatrix(0, q, p, 0);
+        GL.LoadPixelMatrix(0, screenWidth, screenHeight, 0);
         Graphics.DrawTexture(dest, frame);
         GL.PopMatrix();
         RenderTexture.active = prev;
