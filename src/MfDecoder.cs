@@ -199,8 +199,8 @@ namespace LethalTV
                 if (!MF.TryGetUInt64(type, MF.MT_FrameSize, out frameSize)) throw new Exception("video has no frame size");
                 int w = (int)(frameSize >> 32), h = (int)(frameSize & 0xFFFFFFFF);
                 if (w <= 0 || h <= 0 || w > 8192 || h > 8192) throw new Exception("bad frame size " + w + "x" + h);
-                uint ds;
-                stride = MF.TryGetUInt32(type, MF.MT_DefaultStride, out ds) ? (int)ds : w * 4;
+                uint defaultStride;
+                stride = MF.TryGetUInt32(type, MF.MT_DefaultStride, out defaultStride) ? (int)defaultStride : w * 4;
                 ulong par;
                 PixelAspect = MF.TryGetUInt64(type, MF.MT_PixelAspectRatio, out par) && (par & 0xFFFFFFFF) != 0
                     ? (float)(par >> 32) / (par & 0xFFFFFFFF) : 1f;

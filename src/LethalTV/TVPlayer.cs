@@ -109,10 +109,10 @@ internal sealed class TVPlayer : IDisposable
 
         // Keep the video's aspect ratio, with black bars around it
         float screenWidth = screen.width, screenHeight = screen.height;
-        float par = w * decoder.PixelAspect / h;
-        var dest = par > screenWidth / screenHeight
-            ? new Rect(0, (screenHeight - screenWidth / par) / 2, screenWidth, screenWidth / par)
-            : new Rect((screenWidth - screenHeight * par) / 2, 0, screenHeight * par, screenHeight);
+        float aspect = w * decoder.PixelAspect / h;
+        var dest = aspect > screenWidth / screenHeight
+            ? new Rect(0, (screenHeight - screenWidth / aspect) / 2, screenWidth, screenWidth / aspect)
+            : new Rect((screenWidth - screenHeight * aspect) / 2, 0, screenHeight * aspect, screenHeight);
 
         var prev = RenderTexture.active;
         RenderTexture.active = screen;

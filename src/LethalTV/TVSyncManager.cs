@@ -293,14 +293,14 @@ namespace LethalTV
         // and leaves headroom for the message header and the few scalar fields.
         private void ConfigureTransfer(NetworkManager session)
         {
-            NetworkTransport nwt = session.NetworkConfig?.NetworkTransport;
-            if (nwt != null && nwt.GetType().Name == "UnityTransport")
+            NetworkTransport transport = session.NetworkConfig?.NetworkTransport;
+            if (transport != null && transport.GetType().Name == "UnityTransport")
             {
                 int payload = 6 * 1024; // 6 KB pieces is the UnityTransport default
                 try
                 {
-                    PropertyInfo p = nwt.GetType().GetProperty("MaxPayloadSize");
-                    if (p != null && p.GetValue(nwt) is int v) payload = v;
+                    PropertyInfo p = transport.GetType().GetProperty("MaxPayloadSize");
+                    if (p != null && p.GetValue(transport) is int v) payload = v;
                 }
                 catch (Exception) { }
 
